@@ -1,0 +1,2 @@
+// Example of the NBP handler: placeholder.
+return 0;
