@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
-using DraroMex.Core.Constants;
 using DraroMex.Core.Embeddings;
-using DraroMex.Core.Models;
 using DraroMex.Core.Protocol;
 using DraroMex.Interactive.Agent;
 using DraroMex.Interactive.Localization;
@@ -262,14 +260,17 @@ public class InteractiveAgent
 
         if (command == "logout")
         {
-            // Only the files under the user profile are deleted. A working-directory config
-            // remains and will be loaded next session, and the current _agentLoop keeps working
-            // for this session.
+            // The profile files and the working-directory config are deleted, and this session
+            // drops its LLM configuration.
             var onboardingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".draromex", "onboarding.json");
             var configPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".draromex", "config.json");
+            var workingDirConfig = Path.Combine(_workingDirectory, ".draromex", "config.json");
             
             if (File.Exists(onboardingPath)) File.Delete(onboardingPath);
             if (File.Exists(configPath)) File.Delete(configPath);
+            if (File.Exists(workingDirConfig)) File.Delete(workingDirConfig);
+            _llmConfig = null;
+            _agentLoop = null;
             
             AnsiConsole.MarkupLine($"[yellow]{Lang.Get("logout_done")}[/]");
             return;
@@ -485,16 +486,16 @@ public class InteractiveAgent
                 break;
 
             case "build":
-                // A .csproj must be found even when an explicit path argument is given, and its
-                // name is what the message shows.
-                var csproj = FindCsproj();
+                // An explicit path argument is built as given; a .csproj is searched for only when
+                // none is given.
+                var csproj = string.IsNullOrEmpty(arg) ? FindCsproj() : arg;
                 if (csproj == null)
                 {
                     AnsiConsole.MarkupLine($"[red]{Lang.Get("no_csproj")}[/]");
                     return;
                 }
                 AnsiConsole.MarkupLine($"[yellow]{Lang.Get("building", Path.GetFileName(csproj))}[/]");
-                var buildResult = await _tools.ExecuteAsync("dotnet_build", new Dictionary<string, object?> { ["path"] = string.IsNullOrEmpty(arg) ? csproj : arg });
+                var buildResult = await _tools.ExecuteAsync("dotnet_build", new Dictionary<string, object?> { ["path"] = csproj });
                 AnsiConsole.MarkupLine(buildResult.Success ? $"[green]{Lang.Get("build_successful")}[/]" : $"[red]{Lang.Get("build_failed")}[/]\n{Markup.Escape(buildResult.Error ?? buildResult.Content)}");
                 break;
 

@@ -76,6 +76,8 @@ public class AgentLoop
         // Counted before the loop so the check after the loop can tell whether the limit was
         // reached.
         var iteration = 0;
+        // Cleared by every break, so only a loop that ran out of turns warns below.
+        var ranOutOfTurns = true;
 
         while (iteration < _maxIterations)
         {
@@ -145,6 +147,7 @@ public class AgentLoop
                 AnsiConsole.MarkupLine($"[red]LLM failed after {maxRetries} attempts: {Markup.Escape(response.ErrorMessage ?? "Unknown error")}[/]");
                 // Gives up on the whole request. The user message and any earlier tool turns stay
                 // in the history.
+                ranOutOfTurns = false;
                 break;
             }
 
@@ -314,12 +317,11 @@ public class AgentLoop
                 Content = content
             });
 
+            ranOutOfTurns = false;
             break;
         }
 
-        // Also true when the last allowed iteration produced the final answer, because iteration
-        // then equals _maxIterations.
-        if (iteration >= _maxIterations)
+        if (ranOutOfTurns)
             AnsiConsole.MarkupLine($"[yellow]{Localization.Lang.Get("max_iterations")}[/]");
 
         GartevioConsole.Separator();
@@ -600,6 +602,9 @@ public class AgentLoop
                 ("path", "string", "Path to the file"),
                 ("line_number", "integer", "Line number (1-based)"),
                 ("content", "string", "Content to insert")),
+            MakeTool("append_to_file", "Append content to the end of a file",
+                ("path", "string", "Path to the file"),
+                ("content", "string", "Content to append")),
             MakeTool("find_and_replace", "Find and replace text in a file",
                 ("path", "string", "Path to the file"),
                 ("search", "string", "Text or pattern to find"),
