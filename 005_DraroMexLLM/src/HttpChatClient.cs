@@ -77,7 +77,7 @@ internal abstract class HttpChatClient : ILLMClient
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
         while (await reader.ReadLineAsync() is { } line)
         {
-            if (!line.StartsWith("data:")) continue;
+            if (!line.StartsWith("data:", StringComparison.Ordinal)) continue;
             var data = line[5..].Trim();
             if (data == "[DONE]") yield break;
             if (data.Length == 0) continue;
