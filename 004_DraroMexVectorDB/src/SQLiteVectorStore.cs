@@ -386,7 +386,7 @@ public class SQLiteVectorStore : IVectorStore
     private static readonly string[] ExcludedDirs =
     [
         "obj", "bin", ".git", ".vs", "node_modules",
-        "wwwroot/lib", "packages", "TestResults", ".gartevio"
+        "wwwroot/lib", "packages", "TestResults", ".draromex"
     ];
 
     private static readonly string[] ExcludedFileNames =
@@ -396,8 +396,8 @@ public class SQLiteVectorStore : IVectorStore
     ];
 
     /// <summary>
-    /// The exclusion lists use exact text matching, so a project root that itself lies under an
-    /// excluded folder name drops every file.
+    /// The exclusion lists use exact text matching on the path relative to the project root, so
+    /// the folders above the root do not count.
     /// </summary>
     private static List<string> DiscoverFiles(string projectPath)
     {
@@ -407,12 +407,12 @@ public class SQLiteVectorStore : IVectorStore
         foreach (var file in allFiles)
         {
             // Skip excluded directories
-            var relativePath = file.Replace('\\', '/');
+            var relativePath = "/" + Path.GetRelativePath(projectPath, file).Replace('\\', '/');
             var skip = false;
             foreach (var dir in ExcludedDirs)
             {
                 // Matching on "/name/" only hits whole path segments, so a folder such as
-                // "objects" is kept. The project root's own path takes part in the match too.
+                // "objects" is kept.
                 if (relativePath.Contains($"/{dir}/") || relativePath.Contains($"/{dir}\\"))
                 {
                     skip = true;

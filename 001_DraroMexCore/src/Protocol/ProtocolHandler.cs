@@ -41,9 +41,10 @@ public class ProtocolHandler
     {
         // Every failure is turned into an error response string; this method does not let
         // exceptions escape.
+        NBPRequest? request = null;
         try
         {
-            var request = JsonSerializer.Deserialize<NBPRequest>(messageJson, _jsonOptions);
+            request = JsonSerializer.Deserialize<NBPRequest>(messageJson, _jsonOptions);
             if (request == null)
             {
                 // A JSON "null" literal deserializes to null and is reported as a parse error
@@ -65,15 +66,16 @@ public class ProtocolHandler
         }
         catch (NBPException ex)
         {
-            // Error responses never carry the request id, even when the request parsed and its id
-            // is known.
-            return CreateError(null, ex.ErrorCode, ex.Message);
+            // Error responses carry the request id whenever the request parsed.
+            return CreateError(request?.Id, ex.ErrorCode, ex.Message);
+        }
+        catch (JsonException) when (request is null)
+        {
+            return CreateError(null, -32700, "Parse error");
         }
         catch (Exception ex)
         {
-            // Malformed JSON lands here as a JsonException, so it reports -32603 with the parser
-            // message, not -32700.
-            return CreateError(null, -32603, ex.Message);
+            return CreateError(request?.Id, -32603, ex.Message);
         }
     }
 
@@ -148,7 +150,7 @@ public class ProtocolHandler
         return JsonSerializer.Serialize(response, _jsonOptions);
     }
 
-    private string CreateError(string id, int code, string msg)
+    private string CreateError(string? id, int code, string msg)
     {
         var response = new NBPResponse { Id = id, Error = new NBPError { Code = code, Message = msg } };
         return JsonSerializer.Serialize(response, _jsonOptions);
