@@ -23,10 +23,7 @@ public sealed partial class SearchStandIn(string pagesDir)
 
     public async Task SearchAsync(HttpContext ctx)
     {
-        string? q = ctx.Request.Query["q"];
-        if (string.IsNullOrEmpty(q) && ctx.Request.HasFormContentType)
-            q = (await ctx.Request.ReadFormAsync(ctx.RequestAborted))["q"];
-        var words = Word().Matches((q ?? "").ToLowerInvariant()).Select(m => m.Value).Where(w => w.Length > 1).Distinct().ToList();
+        var words = Word().Matches(ctx.Request.Query["q"].ToString().ToLowerInvariant()).Select(m => m.Value).Where(w => w.Length > 1).Distinct().ToList();
         var host = ctx.Request.Host.Value;
 
         var hits = new List<(int Score, string File, string Title, string Snippet)>();
