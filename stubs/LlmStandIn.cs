@@ -66,7 +66,7 @@ public static partial class LlmStandIn
             chunks.Add(Chunk(null, null));
             chunks[^1]["usage"] = usage;
         }
-        foreach (var chunk in chunks) await SendAsync(ctx, null, chunk);
+        foreach (var chunk in chunks) await SendAsync(ctx, false, chunk);
         await ctx.Response.WriteAsync("data: [DONE]\n\n");
     }
 
@@ -98,27 +98,27 @@ public static partial class LlmStandIn
 
         var start = (JsonObject)message.DeepClone();
         (start["content"], start["stop_reason"], start["usage"]!["output_tokens"]) = (new JsonArray(), null, 0);
-        await SendAsync(ctx, "message_start", new JsonObject { ["type"] = "message_start", ["message"] = start });
+        await SendAsync(ctx, true, new JsonObject { ["type"] = "message_start", ["message"] = start });
         for (var i = 0; i < content.Count; i++)
         {
             var block = (JsonObject)content[i]!.DeepClone();
             var isTool = Str(block["type"]) == "tool_use";
             var pieces = isTool ? [block["input"]!.ToJsonString(_json)] : Pieces(answer.Text);
             block[isTool ? "input" : "text"] = isTool ? new JsonObject() : "";
-            await SendAsync(ctx, "content_block_start", new JsonObject { ["type"] = "content_block_start", ["index"] = i, ["content_block"] = block });
+            await SendAsync(ctx, true, new JsonObject { ["type"] = "content_block_start", ["index"] = i, ["content_block"] = block });
             foreach (var piece in pieces)
-                await SendAsync(ctx, "content_block_delta", new JsonObject
+                await SendAsync(ctx, true, new JsonObject
                 {
                     ["type"] = "content_block_delta", ["index"] = i,
                     ["delta"] = isTool ? new JsonObject { ["type"] = "input_json_delta", ["partial_json"] = piece } : new JsonObject { ["type"] = "text_delta", ["text"] = piece },
                 });
-            await SendAsync(ctx, "content_block_stop", new JsonObject { ["type"] = "content_block_stop", ["index"] = i });
+            await SendAsync(ctx, true, new JsonObject { ["type"] = "content_block_stop", ["index"] = i });
         }
-        await SendAsync(ctx, "message_delta", new JsonObject
+        await SendAsync(ctx, true, new JsonObject
         {
             ["type"] = "message_delta", ["delta"] = new JsonObject { ["stop_reason"] = stop }, ["usage"] = new JsonObject { ["output_tokens"] = answer.OutputTokens },
         });
-        await SendAsync(ctx, "message_stop", new JsonObject { ["type"] = "message_stop" });
+        await SendAsync(ctx, true, new JsonObject { ["type"] = "message_stop" });
     }
 
     /// <summary>The stand-in's whole "intelligence"; see the comment at the top of this file.</summary>
@@ -154,8 +154,7 @@ public static partial class LlmStandIn
 
     private static bool IsJsonObject(string s)
     {
-        try { return JsonNode.Parse(s) is JsonObject; }
-        catch (JsonException) { return false; }
+        try { return JsonNode.Parse(s) is JsonObject; } catch (JsonException) { return false; }
     }
 
     private static int Count(string text) => Words().Count(text);
@@ -175,20 +174,17 @@ public static partial class LlmStandIn
 
     private static async Task<JsonObject?> ReadAsync(HttpContext ctx)
     {
-        try
-        {
-            if (await JsonNode.ParseAsync(ctx.Request.Body, cancellationToken: ctx.RequestAborted) is JsonObject o) return o;
-        }
+        try { if (await JsonNode.ParseAsync(ctx.Request.Body) is JsonObject o) return o; }
         catch (JsonException) { }
         ctx.Response.StatusCode = 400;
-        await ctx.Response.WriteAsJsonAsync(new { error = new { type = "invalid_request_error", message = "body is not a JSON object" } });
         return null;
     }
 
-    private static async Task SendAsync(HttpContext ctx, string? eventName, JsonObject data)
+    /// <summary>One server-sent event; Anthropic's carry their "type" as the event name too.</summary>
+    private static async Task SendAsync(HttpContext ctx, bool named, JsonObject data)
     {
         if (!ctx.Response.HasStarted) (ctx.Response.ContentType, ctx.Response.Headers.CacheControl) = ("text/event-stream", "no-cache");
-        await ctx.Response.WriteAsync((eventName is null ? "" : $"event: {eventName}\n") + $"data: {data.ToJsonString(_json)}\n\n", ctx.RequestAborted);
+        await ctx.Response.WriteAsync((named ? $"event: {Str(data["type"])}\n" : "") + $"data: {data.ToJsonString(_json)}\n\n", ctx.RequestAborted);
         await ctx.Response.Body.FlushAsync(ctx.RequestAborted);
     }
 }
