@@ -48,7 +48,7 @@ public class AppendToFileTool : IToolHandler
             if (string.IsNullOrEmpty(path))
                 return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: path" });
 
-            // Content may be empty but not missing; an empty string still appends a line break.
+            // Content may be empty but not missing; an empty string still ends an unterminated last line.
             if (content == null)
                 return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: content" });
 
@@ -62,9 +62,10 @@ public class AppendToFileTool : IToolHandler
             if (!File.Exists(fullPath))
                 return Task.FromResult(new ToolResult { Success = false, Error = $"File not found: {path}" });
 
-            // A newline is always written first, so content lands on a new line even when the file
-            // already ends with one, which leaves a blank line.
-            File.AppendAllText(fullPath, Environment.NewLine + content);
+            // A newline is written first only when the file is not empty and does not end with one,
+            // so content lands on a new line without leaving a blank one.
+            var existing = File.ReadAllText(fullPath);
+            File.AppendAllText(fullPath, (existing.Length == 0 || existing.EndsWith('\n') ? "" : Environment.NewLine) + content);
             _logger.LogInformation("Appended to {Path}", path);
 
             return Task.FromResult(new ToolResult { Success = true, Content = $"Appended content to {path}" });

@@ -75,8 +75,10 @@ public class DeleteLinesTool : IToolHandler
                     ? Convert.ToInt32(endObj) - 1
                     : startLine;
 
-                // Out-of-range lines are clamped, not rejected, e.g. start 50 and end 80 on a
-                // 10-line file removes only the last line.
+                // A range that starts past the end deletes nothing; otherwise out-of-range lines are
+                // clamped, e.g. start 8 and end 80 on a 10-line file removes lines 8 to 10.
+                if (startLine >= lines.Count)
+                    return Task.FromResult(new ToolResult { Success = true, Content = $"Deleted 0 line(s) from {path}: line {startLine + 1} is past the end ({lines.Count} lines)" });
                 startLine = Math.Clamp(startLine, 0, lines.Count - 1);
                 // End is clamped to at least start, so a reversed range removes just the start
                 // line.

@@ -46,8 +46,8 @@ public class EditFileTool : IToolHandler
             if (string.IsNullOrEmpty(path))
                 return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: path" });
 
-            // Empty strings pass these checks; only missing values are rejected.
-            if (oldContent == null)
+            // An empty old_content is rejected like a missing one; an empty new_content is allowed.
+            if (string.IsNullOrEmpty(oldContent))
                 return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: old_content" });
 
             if (newContent == null)
@@ -63,7 +63,6 @@ public class EditFileTool : IToolHandler
 
             var fileContent = File.ReadAllText(fullPath);
 
-            // An empty old_content is always contained, so it is not rejected here.
             if (!fileContent.Contains(oldContent))
                 return Task.FromResult(new ToolResult { Success = false, Error = "old_content not found in file" });
 

@@ -57,6 +57,10 @@ public class FindAndReplaceTool : IToolHandler
             // catch as an error.
             var useRegex = parameters.TryGetValue("regex", out var reVal) && Convert.ToBoolean(reVal);
 
+            // An empty plain search would match everywhere without end, so it counts as missing.
+            if (search.Length == 0 && !useRegex)
+                return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: search" });
+
             if (!PathValidator.IsPathSafe(path, _baseDir, out var error))
                 return Task.FromResult(new ToolResult { Success = false, Error = $"Security: {error}" });
 

@@ -45,9 +45,8 @@ public class GitCommitTool : IToolHandler
                 var filesStr = filesVal.ToString()!.Trim();
                 if (!string.IsNullOrEmpty(filesStr))
                 {
-                    // Commas and spaces both separate paths, so a path containing a space is split
-                    // into two arguments.
-                    var paths = filesStr.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Only commas separate paths, so a path containing a space stays one argument.
+                    var paths = filesStr.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     // Each path is quoted on its own so a leading dash or quote cannot change the
                     // git command.
                     var quotedPaths = string.Join(" ", Array.ConvertAll(paths, f => GitHelper.QuoteArgument(f.Trim())));
