@@ -79,7 +79,6 @@ public class AgentLoopTests : InteractiveTestBase
     public async Task PlanningLoopPlansExecutesAToolAndVerifies()
     {
         File.WriteAllText(Path.Combine(WorkDir, "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
-        File.WriteAllText(Path.Combine(WorkDir, "Program.cs"), "System.Console.WriteLine(1);");
         var llm = new FakeLlmClient(
             new ChatResponse { Content = "1. CREATE Hello.cs - a class" },
             FakeLlmClient.Call("write_file", new() { ["path"] = "Hello.cs", ["content"] = "public class Hello { }" }),
