@@ -12,9 +12,11 @@ public class ConsoleCollection { }
 /// </summary>
 public abstract class InteractiveTestBase : IDisposable
 {
-    protected readonly string WorkDir = Directory.CreateTempSubdirectory("draromex-work-").FullName;
+    private readonly TempDir _workDir = new();
     protected readonly TestConsole Console = new();
     private readonly IAnsiConsole _previous = AnsiConsole.Console;
+
+    protected string WorkDir => _workDir.Path;
 
     protected InteractiveTestBase()
     {
@@ -26,6 +28,6 @@ public abstract class InteractiveTestBase : IDisposable
     public void Dispose()
     {
         AnsiConsole.Console = _previous;
-        Directory.Delete(WorkDir, true);
+        _workDir.Dispose();
     }
 }

@@ -32,7 +32,7 @@ public class LlmFailureTests
     public async Task NoServer_GivesErrorResponse()
     {
         var previous = Environment.GetEnvironmentVariable("DRAROMEX_LLM_URL");
-        Environment.SetEnvironmentVariable("DRAROMEX_LLM_URL", $"http://127.0.0.1:{LlmTestServer.FreePort()}");
+        Environment.SetEnvironmentVariable("DRAROMEX_LLM_URL", $"http://127.0.0.1:{TempDir.FreePort()}");
         try
         {
             var response = await LlmTestServer.Client("Claude").ChatAsync(LlmTestServer.Conversation());

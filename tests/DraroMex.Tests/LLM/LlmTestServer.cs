@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using DraroMex.LLM;
@@ -25,20 +24,11 @@ internal sealed class LlmTestServer : IDisposable
 
     public LlmTestServer()
     {
-        var url = $"http://127.0.0.1:{FreePort()}/";
+        var url = $"http://127.0.0.1:{TempDir.FreePort()}/";
         _listener.Prefixes.Add(url);
         _listener.Start();
         Environment.SetEnvironmentVariable("DRAROMEX_LLM_URL", url);
         _ = ServeAsync();
-    }
-
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     public static ILLMClient Client(string provider) =>

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DraroMex.Core.Protocol;
 using Microsoft.Extensions.Logging;
@@ -7,29 +6,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace DraroMex.Tests.Tools;
-
-/// <summary>
-/// A temporary folder deleted on dispose.
-/// </summary>
-internal sealed class TempDir : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("draromex-tools-").FullName;
-
-    public string File(string relative, string content)
-    {
-        var full = System.IO.Path.Combine(Path, relative);
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
-        System.IO.File.WriteAllText(full, content);
-        return full;
-    }
-
-    public string Read(string relative) => System.IO.File.ReadAllText(System.IO.Path.Combine(Path, relative));
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
-}
 
 /// <summary>
 /// Serves one fixed HTML page on 127.0.0.1 and remembers the last "q" query value.
@@ -40,11 +16,7 @@ internal sealed class PageServer : IDisposable
 
     public PageServer(string html, HttpStatusCode status = HttpStatusCode.OK)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
+        Url = $"http://127.0.0.1:{TempDir.FreePort()}/";
         _listener.Prefixes.Add(Url);
         _listener.Start();
         _ = Task.Run(async () =>

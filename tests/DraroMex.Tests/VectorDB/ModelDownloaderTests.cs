@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using DraroMex.VectorDB;
 using Xunit;
 
@@ -14,17 +13,14 @@ public class EnvironmentCollection;
 [Collection("Environment")]
 public sealed class ModelDownloaderTests : IDisposable
 {
-    private readonly TempFolder _temp = new();
+    private readonly TempDir _temp = new();
     private readonly HttpListener _listener = new();
     private readonly string? _oldUrl = Environment.GetEnvironmentVariable("DRAROMEX_MODEL_URL");
     private readonly byte[] _model = new byte[300_000];
 
     public ModelDownloaderTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TempDir.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/files/");
         _listener.Start();
         Environment.SetEnvironmentVariable("DRAROMEX_MODEL_URL", $"http://127.0.0.1:{port}/files");

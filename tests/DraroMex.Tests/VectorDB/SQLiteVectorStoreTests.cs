@@ -5,7 +5,7 @@ namespace DraroMex.Tests.VectorDB;
 
 public sealed class SQLiteVectorStoreTests : IDisposable
 {
-    private readonly TempFolder _temp = new();
+    private readonly TempDir _temp = new();
     private readonly string _project;
     private readonly SQLiteVectorStore _store;
 
@@ -13,10 +13,10 @@ public sealed class SQLiteVectorStoreTests : IDisposable
     {
         // The project lies under a folder named "bin": only folders inside the project are excluded.
         _project = Path.Combine(_temp.Path, "bin", "app");
-        _temp.Write("bin/app/Invoice.cs", "public class Invoice { public decimal Total; public decimal TaxRate; }");
-        _temp.Write("bin/app/Weather.cs", "public class Weather { public double Temperature; public double Humidity; }");
-        _temp.Write("bin/app/obj/Generated.cs", "public class Invoice { }");
-        _temp.Write("bin/app/.draromex/config.json", """{ "apiKey": "secret" }""");
+        _temp.File("bin/app/Invoice.cs", "public class Invoice { public decimal Total; public decimal TaxRate; }");
+        _temp.File("bin/app/Weather.cs", "public class Weather { public double Temperature; public double Humidity; }");
+        _temp.File("bin/app/obj/Generated.cs", "public class Invoice { }");
+        _temp.File("bin/app/.draromex/config.json", """{ "apiKey": "secret" }""");
         _store = new SQLiteVectorStore(Path.Combine(_project, ".draromex", "vectors.db"));
     }
 
@@ -40,7 +40,7 @@ public sealed class SQLiteVectorStoreTests : IDisposable
     [Fact]
     public async Task KnowledgeIsSplitAtHeadingsAndStoredUnderKb()
     {
-        _temp.Write("kb/Billing.md", "# Billing\nintro\n## Refunds\nrefund money back to customer\n## Invoices\ninvoice numbering scheme");
+        _temp.File("kb/Billing.md", "# Billing\nintro\n## Refunds\nrefund money back to customer\n## Invoices\ninvoice numbering scheme");
         await _store.InitializeAsync();
         await _store.IndexKnowledgeAsync(Path.Combine(_temp.Path, "kb"));
 
@@ -59,7 +59,7 @@ public sealed class SQLiteVectorStoreTests : IDisposable
         await _store.InitializeAsync();
         await _store.IndexProjectAsync(_project);
 
-        var weather = _temp.Write("bin/app/Weather.cs", "public class Forecast { public string Rainfall; }");
+        var weather = _temp.File("bin/app/Weather.cs", "public class Forecast { public string Rainfall; }");
         File.SetLastWriteTime(weather, DateTime.Now.AddHours(1));
 
         Assert.Equal(1, await _store.IndexProjectIncrementalAsync(_project));
