@@ -84,7 +84,7 @@ internal sealed class AnthropicClient : HttpChatClient
                         ["type"] = "tool_use",
                         ["id"] = tc.Id,
                         ["name"] = tc.Name,
-                        ["input"] = LlmJson.ArgumentsNode(tc)
+                        ["input"] = JsonSerializer.SerializeToNode(tc.Arguments)
                     });
                 messages.Add(new JsonObject { ["role"] = "assistant", ["content"] = blocks });
             }

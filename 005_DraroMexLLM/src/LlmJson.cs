@@ -21,8 +21,6 @@ internal static class LlmJson
         };
     }
 
-    public static JsonNode? ArgumentsNode(ToolCall call) => JsonSerializer.SerializeToNode(call.Arguments);
-
     /// <summary>
     /// Strings stay strings, true/false become bool, numbers, objects and arrays their raw JSON
     /// text. Malformed text (e.g. cut off at max_tokens) gives no arguments.
