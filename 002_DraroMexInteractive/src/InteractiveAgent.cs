@@ -494,7 +494,7 @@ public class InteractiveAgent
                     AnsiConsole.MarkupLine($"[red]{Lang.Get("no_csproj")}[/]");
                     return;
                 }
-                AnsiConsole.MarkupLine($"[yellow]{Lang.Get("building", Path.GetFileName(csproj))}[/]");
+                AnsiConsole.MarkupLine($"[yellow]{Lang.Get("building", Markup.Escape(Path.GetFileName(csproj)))}[/]");
                 var buildResult = await _tools.ExecuteAsync("dotnet_build", new Dictionary<string, object?> { ["path"] = csproj });
                 AnsiConsole.MarkupLine(buildResult.Success ? $"[green]{Lang.Get("build_successful")}[/]" : $"[red]{Lang.Get("build_failed")}[/]\n{Markup.Escape(buildResult.Error ?? buildResult.Content)}");
                 break;
@@ -517,7 +517,7 @@ public class InteractiveAgent
                 break;
 
             default:
-                AnsiConsole.MarkupLine($"[yellow]{Lang.Get("unknown_command", command)}[/]");
+                AnsiConsole.MarkupLine($"[yellow]{Lang.Get("unknown_command", Markup.Escape(command))}[/]");
                 break;
         }
     }

@@ -38,6 +38,8 @@ public class InteractiveAgentTests : InteractiveTestBase
         Assert.Contains("Invoice.cs", Console.Output.Split("/search")[^1]);
         await agent.ProcessAsync("/frobnicate");
         Assert.Contains(Lang.Get("unknown_command", "frobnicate"), Console.Output);
+        await agent.ProcessAsync("/foo[");
+        Assert.Contains(Lang.Get("unknown_command", "foo["), Console.Output);
     }
 
     [Fact]
