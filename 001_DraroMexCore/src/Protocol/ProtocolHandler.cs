@@ -56,7 +56,7 @@ public class ProtocolHandler
             // the arms need no common type.
             var result = request.Method switch
             {
-                "initialize" => new { protocolVersion = "2024-11-05", capabilities = new NBPServerInfo() },
+                "initialize" => new { protocolVersion = "2024-11-05", capabilities = new NBPCapabilities(), serverInfo = new NBPServerInfo() },
                 "tools/list" => new { tools = _tools.Values.Select(t => new NBPTool { Name = t.Name, Description = t.Description, InputSchema = t.InputSchema }) },
                 "tools/call" => await HandleToolCall(request, ct),
                 _ => throw new NBPException(-32601, "Method: " + request.Method)
@@ -200,7 +200,7 @@ public class NBPSchema
 public class NBPCapabilities
 {
     [JsonPropertyName("tools")]
-    public NBPToolsCapabilities Tools { get; set; }
+    public NBPToolsCapabilities Tools { get; set; } = new();
 }
 
 public class NBPToolsCapabilities

@@ -28,7 +28,8 @@ public class ProtocolHandlerTests
         var init = await Send("""{"id":"1","method":"initialize"}""");
         Assert.Equal("2.0", init.GetProperty("jsonrpc").GetString());
         Assert.Equal("1", init.GetProperty("id").GetString());
-        Assert.Equal("DraroMex", init.GetProperty("result").GetProperty("capabilities").GetProperty("name").GetString());
+        Assert.Equal("DraroMex", init.GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
+        Assert.False(init.GetProperty("result").GetProperty("capabilities").GetProperty("tools").GetProperty("listChanged").GetBoolean());
 
         var list = await Send("""{"id":"2","method":"tools/list"}""");
         Assert.Equal("echo", list.GetProperty("result").GetProperty("tools")[0].GetProperty("name").GetString());
