@@ -38,6 +38,7 @@ public class SQLiteVectorStore : IVectorStore
     {
         // Every other public method throws until this connection exists, except GetStats, which
         // reports an unindexed state instead.
+        _db?.Dispose();
         _db = new SQLiteConnection(_dbPath);
         _db.CreateTable<CodeChunk>();
         await Task.CompletedTask;
@@ -83,11 +84,18 @@ public class SQLiteVectorStore : IVectorStore
         var lastIndexTime = dbInfo.LastWriteTime;
 
         var allFiles = DiscoverFiles(projectPath);
+        // A file with no chunks yet counts as changed, so a fresh database indexes every file.
+        var indexedFiles = _db.QueryScalars<string>("SELECT DISTINCT FilePath FROM CodeChunk").ToHashSet();
         var changedFiles = allFiles
-            .Where(f => File.GetLastWriteTime(f) > lastIndexTime)
+            .Where(f => !indexedFiles.Contains(f) || File.GetLastWriteTime(f) > lastIndexTime)
             .ToList();
 
-        if (changedFiles.Count == 0)
+        // Files gone from the project lose their chunks; "kb:" entries are not project files.
+        var removedFiles = indexedFiles.Where(f => !f.StartsWith("kb:") && !allFiles.Contains(f)).ToList();
+        foreach (var file in removedFiles)
+            _db.Execute("DELETE FROM CodeChunk WHERE FilePath = ?", file);
+
+        if (changedFiles.Count == 0 && removedFiles.Count == 0)
         {
             progress?.Report("Index is up-to-date (no changes detected)");
             return 0;
@@ -121,8 +129,8 @@ public class SQLiteVectorStore : IVectorStore
         }
 
         progress?.Report($"Updated {changedFiles.Count} files");
-        // Returns the number of files re-indexed, not the number of chunks.
-        return changedFiles.Count;
+        // Returns the number of files re-indexed or removed, not the number of chunks.
+        return changedFiles.Count + removedFiles.Count;
     }
 
     public async Task IndexProjectAsync(string projectPath, IProgress<string>? progress = null)

@@ -57,6 +57,8 @@ public sealed class SQLiteVectorStoreTests : IDisposable
         foreach (var file in Directory.GetFiles(_project, "*.cs"))
             File.SetLastWriteTime(file, DateTime.Now.AddHours(-1));
         await _store.InitializeAsync();
+        // A fresh database holds none of the files, though they are all older than it.
+        Assert.Equal(2, await _store.IndexProjectIncrementalAsync(_project));
         await _store.IndexProjectAsync(_project);
 
         var weather = _temp.File("bin/app/Weather.cs", "public class Forecast { public string Rainfall; }");
@@ -66,6 +68,12 @@ public sealed class SQLiteVectorStoreTests : IDisposable
         var top = (await _store.SearchAsync("forecast rainfall", 1)).Single();
         Assert.Contains("Rainfall", top.Content);
         Assert.Equal(2, _store.GetStats().ChunkCount);
+
+        // A deleted file loses its chunks, even when nothing else changed.
+        File.SetLastWriteTime(weather, DateTime.Now.AddHours(-1));
+        File.Delete(Path.Combine(_project, "Invoice.cs"));
+        Assert.Equal(1, await _store.IndexProjectIncrementalAsync(_project));
+        Assert.Equal(1, _store.GetStats().FileCount);
     }
 
     [Fact]
