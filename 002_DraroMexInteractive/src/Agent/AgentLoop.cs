@@ -332,10 +332,11 @@ public class AgentLoop
         var fullResponse = new System.Text.StringBuilder();
         bool firstToken = true;
         var clearThinking = GartevioConsole.InlineThinking();
+        // Taken before the stream changes it, so the fallback below restores the colour as it was.
+        var prevColor = Console.ForegroundColor;
 
         try
         {
-            var prevColor = Console.ForegroundColor;
             Console.ForegroundColor = ConsoleColor.DarkCyan;
 
             await foreach (var token in _llm.ChatStreamAsync(request))
@@ -376,7 +377,6 @@ public class AgentLoop
             fullResponse.Append(response.Content);
 
             // Write directly without markup
-            var prevColor = Console.ForegroundColor;
             Console.ForegroundColor = ConsoleColor.DarkCyan;
             Console.WriteLine(response.Content);
             Console.ForegroundColor = prevColor;

@@ -73,8 +73,9 @@ public class PlanningAgentLoop
 
         // Phase 3: Verify - build
         AnsiConsole.MarkupLine("\n[blue bold]" + Lang.Get("phase_verify") + "[/]");
-        var csproj = Directory.GetFiles(_workingDirectory, "*.csproj", SearchOption.AllDirectories).FirstOrDefault()
-                     ?? Directory.GetFiles(_workingDirectory, "*.sln", SearchOption.TopDirectoryOnly).FirstOrDefault();
+        // A solution in the working folder is built whole, so every project's errors are seen.
+        var csproj = Directory.GetFiles(_workingDirectory, "*.sln", SearchOption.TopDirectoryOnly).FirstOrDefault()
+                     ?? Directory.GetFiles(_workingDirectory, "*.csproj", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault();
         if (csproj != null)
         {
             var buildResult = await _executor.ExecuteWithRetryAsync("dotnet_build", new() { ["path"] = csproj });
@@ -169,6 +170,8 @@ public class PlanningAgentLoop
 
         var availableTools = GetToolDefinitions();
         var iteration = 0;
+        // Cleared by every break, so only a loop that ran out of turns warns below.
+        var ranOutOfTurns = true;
 
         while (iteration < MaxExecutionTurns)
         {
@@ -189,6 +192,7 @@ public class PlanningAgentLoop
             if (response.IsError)
             {
                 AnsiConsole.MarkupLine($"[red]{Markup.Escape(Lang.Get("llm_error", response.ErrorMessage ?? "Unknown"))}[/]");
+                ranOutOfTurns = false;
                 break;
             }
 
@@ -250,10 +254,11 @@ public class PlanningAgentLoop
             Console.WriteLine(response.Content);
             Console.ForegroundColor = prev;
             _history.Add(new() { Role = "assistant", Content = response.Content ?? "" });
+            ranOutOfTurns = false;
             break;
         }
 
-        if (iteration >= MaxExecutionTurns)
+        if (ranOutOfTurns)
             AnsiConsole.MarkupLine("[yellow]" + Lang.Get("max_execution_turns") + "[/]");
     }
 
@@ -398,7 +403,8 @@ public class ProjectExplorer
         var projects = new List<ProjectInfo>();
         try
         {
-            var csprojFiles = Directory.GetFiles(_baseDir, "*.csproj", SearchOption.AllDirectories)
+            // Folders that cannot be read are skipped instead of failing the whole scan.
+            var csprojFiles = Directory.GetFiles(_baseDir, "*.csproj", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f => !f.Replace('\\', '/').Contains("/bin/") && !f.Replace('\\', '/').Contains("/obj/"))
                 .ToList();
 
@@ -449,7 +455,7 @@ public class ProjectExplorer
         try
         {
             // Limit to the first 30 files to avoid scanning the entire codebase
-            var sampleFiles = Directory.GetFiles(_baseDir, "*.cs", SearchOption.AllDirectories)
+            var sampleFiles = Directory.GetFiles(_baseDir, "*.cs", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f =>
                 {
                     var parts = f.Replace('\\', '/');

@@ -1,3 +1,4 @@
+using DraroMex.Core.Protocol;
 using DraroMex.Interactive;
 using DraroMex.Interactive.Agent;
 using DraroMex.Interactive.Localization;
@@ -91,5 +92,34 @@ public class AgentLoopTests : InteractiveTestBase
         Assert.Contains(llm.Requests[1].Messages, m => m.Content!.Contains("1. CREATE Hello.cs"));
         Assert.Contains(Lang.Get("phase_verify"), Console.Output);
         Assert.Contains(Lang.Get("build_successful"), Console.Output);
+    }
+
+    private sealed class RecordingBuildTool : IToolHandler
+    {
+        public string Name => "dotnet_build";
+        public string Description => "Records the path it is asked to build";
+        public string? BuiltPath { get; private set; }
+
+        public Task<ToolResult> ExecuteAsync(Dictionary<string, object> parameters, CancellationToken ct = default)
+        {
+            BuiltPath = parameters["path"].ToString();
+            return Task.FromResult(new ToolResult { Success = true });
+        }
+    }
+
+    [Fact]
+    public async Task PlanningLoopVerifiesTheWholeSolution()
+    {
+        File.WriteAllText(Path.Combine(WorkDir, "App.sln"), "");
+        Directory.CreateDirectory(Path.Combine(WorkDir, "Lib"));
+        File.WriteAllText(Path.Combine(WorkDir, "Lib", "Lib.csproj"), "<Project />");
+        var (tools, store) = await CreateToolsAsync();
+        var build = new RecordingBuildTool();
+        tools.Register(build);
+
+        await new PlanningAgentLoop(new FakeLlmClient(new ChatResponse { Content = "1. BUILD" }), tools, store, WorkDir,
+            NullLogger<PlanningAgentLoop>.Instance).RunAsync("check the build");
+
+        Assert.Equal(Path.Combine(WorkDir, "App.sln"), build.BuiltPath);
     }
 }
