@@ -75,7 +75,7 @@ public class PlanningAgentLoop
         AnsiConsole.MarkupLine("\n[blue bold]" + Lang.Get("phase_verify") + "[/]");
         // A solution in the working folder is built whole, so every project's errors are seen.
         var csproj = Directory.GetFiles(_workingDirectory, "*.sln", SearchOption.TopDirectoryOnly).FirstOrDefault()
-                     ?? Directory.GetFiles(_workingDirectory, "*.csproj", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault();
+                     ?? Directory.GetFiles(_workingDirectory, "*.csproj", ProjectExplorer.AllReadableFolders).FirstOrDefault();
         if (csproj != null)
         {
             var buildResult = await _executor.ExecuteWithRetryAsync("dotnet_build", new() { ["path"] = csproj });
@@ -387,6 +387,12 @@ public class ProjectExplorer
 {
     private readonly string _baseDir;
 
+    /// <summary>
+    /// Recursive search that skips folders it cannot read instead of failing the whole scan.
+    /// </summary>
+    internal static readonly EnumerationOptions AllReadableFolders =
+        new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+
     public ProjectExplorer(string baseDir) => _baseDir = baseDir;
 
     public ProjectAnalysis Explore()
@@ -403,8 +409,7 @@ public class ProjectExplorer
         var projects = new List<ProjectInfo>();
         try
         {
-            // Folders that cannot be read are skipped instead of failing the whole scan.
-            var csprojFiles = Directory.GetFiles(_baseDir, "*.csproj", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+            var csprojFiles = Directory.GetFiles(_baseDir, "*.csproj", AllReadableFolders)
                 .Where(f => !f.Replace('\\', '/').Contains("/bin/") && !f.Replace('\\', '/').Contains("/obj/"))
                 .ToList();
 
@@ -455,7 +460,7 @@ public class ProjectExplorer
         try
         {
             // Limit to the first 30 files to avoid scanning the entire codebase
-            var sampleFiles = Directory.GetFiles(_baseDir, "*.cs", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+            var sampleFiles = Directory.GetFiles(_baseDir, "*.cs", AllReadableFolders)
                 .Where(f =>
                 {
                     var parts = f.Replace('\\', '/');
