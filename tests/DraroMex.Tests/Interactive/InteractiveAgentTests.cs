@@ -74,7 +74,7 @@ public class InteractiveAgentTests : InteractiveTestBase
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "DraroMex.sln"))) root = Path.GetDirectoryName(root)!;
-        var source = string.Concat(Directory.GetFiles(Path.Combine(root, "002_DraroMexInteractive", "src"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+        var source = string.Concat(Directory.GetFiles(Path.Combine(root, "DraroMex.Interactive"), "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
         var calls = System.Text.RegularExpressions.Regex.Matches(source, @"Lang\.Get\(""([a-z0-9_]+)""(,)?");
         Assert.True(calls.Count > 80);
 
