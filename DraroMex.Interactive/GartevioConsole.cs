@@ -255,8 +255,7 @@ public static class GartevioConsole
     /// </summary>
     private static string GetToolPreview(ToolCall tc)
     {
-        var n = tc.Name;
-        switch (n)
+        switch (tc.Name)
         {
             case "write_file":
             {
@@ -318,9 +317,8 @@ public static class GartevioConsole
 
             default:
             {
-                var arg = GetToolDisplayArg(tc);
                 // Falls back to the tool name when no display argument exists.
-                return arg ?? tc.Name;
+                return GetToolDisplayArg(tc) ?? tc.Name;
             }
         }
     }

@@ -578,7 +578,7 @@ public class AgentLoop
 
     private List<ToolDefinition> GetToolDefinitions()
     {
-        var tools = new List<ToolDefinition>
+        return new List<ToolDefinition>
         {
             MakeTool("analyze_project", "Analyze the .NET project structure",
                 ("path", "string", "Path to the project directory")),
@@ -647,8 +647,6 @@ public class AgentLoop
                 ("url", "string", "The URL to fetch (http or https)"),
                 ("max_length", "integer", "Maximum text length to return (default 8000)"))
         };
-
-        return tools;
     }
 
     private static ToolDefinition MakeTool(string name, string desc,

@@ -74,11 +74,11 @@ public class PlanningAgentLoop
         // Phase 3: Verify - build
         AnsiConsole.MarkupLine("\n[blue bold]" + Lang.Get("phase_verify") + "[/]");
         // A solution in the working folder is built whole, so every project's errors are seen.
-        var csproj = Directory.GetFiles(_workingDirectory, "*.sln", SearchOption.TopDirectoryOnly).FirstOrDefault()
+        var buildTarget = Directory.GetFiles(_workingDirectory, "*.sln", SearchOption.TopDirectoryOnly).FirstOrDefault()
                      ?? Directory.GetFiles(_workingDirectory, "*.csproj", ProjectExplorer.AllReadableFolders).FirstOrDefault();
-        if (csproj != null)
+        if (buildTarget != null)
         {
-            var buildResult = await _executor.ExecuteWithRetryAsync("dotnet_build", new() { ["path"] = csproj });
+            var buildResult = await _executor.ExecuteWithRetryAsync("dotnet_build", new() { ["path"] = buildTarget });
             if (buildResult.Success)
                 AnsiConsole.MarkupLine("[green]" + Lang.Get("build_successful") + "[/]");
             else
@@ -463,8 +463,8 @@ public class ProjectExplorer
             var sampleFiles = Directory.GetFiles(_baseDir, "*.cs", AllReadableFolders)
                 .Where(f =>
                 {
-                    var parts = f.Replace('\\', '/');
-                    return !parts.Contains("/bin/") && !parts.Contains("/obj/");
+                    var normalizedPath = f.Replace('\\', '/');
+                    return !normalizedPath.Contains("/bin/") && !normalizedPath.Contains("/obj/");
                 })
                 .Take(30)
                 .ToList();

@@ -123,13 +123,13 @@ public static class OnboardingWizard
 
         var provider = AnsiConsole.Prompt(
             new SelectionPrompt<string>()
-                .Title($"{Lang.Get("config_select")}")
+                .Title(Lang.Get("config_select"))
                 .HighlightStyle(Style.Parse("mediumpurple1"))
                 .AddChoices("OpenAI", "Claude", "Kimi"));
 
         // Secret input hides the typed key; it is then stored as plain JSON in config.json.
         var apiKey = AnsiConsole.Prompt(
-            new TextPrompt<string>($"{Lang.Get("config_apikey", provider)}")
+            new TextPrompt<string>(Lang.Get("config_apikey", provider))
                 .Secret());
 
         // Each provider gets a fixed default model that can only be changed later in the config
