@@ -9,7 +9,7 @@ namespace DraroMex.Tools.CodeGeneration;
 /// </summary>
 public class CodeGenerator : IToolHandler
 {
-    private static readonly Regex Identifier = new(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
+    private static readonly Regex QualifiedName = new(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
     private readonly ILogger<CodeGenerator> _logger;
 
     /// <inheritdoc />
@@ -52,10 +52,10 @@ public class CodeGenerator : IToolHandler
         if (string.IsNullOrEmpty(name))
             return Task.FromResult(new ToolResult { Success = false, Error = "Missing required parameter: name" });
 
-        if (name.Contains('.') || !Identifier.IsMatch(name))
+        if (name.Contains('.') || !QualifiedName.IsMatch(name))
             return Task.FromResult(new ToolResult { Success = false, Error = $"Invalid type name: {name}" });
 
-        if (!string.IsNullOrEmpty(ns) && !Identifier.IsMatch(ns))
+        if (!string.IsNullOrEmpty(ns) && !QualifiedName.IsMatch(ns))
             return Task.FromResult(new ToolResult { Success = false, Error = $"Invalid namespace: {ns}" });
 
         var body = template switch

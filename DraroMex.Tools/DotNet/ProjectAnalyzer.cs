@@ -57,18 +57,18 @@ public class ProjectAnalyzer : IToolHandler
             foreach (var project in projects)
             {
                 var xml = XDocument.Load(project);
-                var frameworks = Elements(xml, "TargetFramework").Concat(Elements(xml, "TargetFrameworks"))
+                var frameworks = DescendantsNamed(xml, "TargetFramework").Concat(DescendantsNamed(xml, "TargetFrameworks"))
                     .SelectMany(e => e.Value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
                 sb.AppendLine();
                 sb.AppendLine($"{Path.GetRelativePath(root, project)}");
                 sb.AppendLine($"  Target framework(s): {string.Join(", ", frameworks.DefaultIfEmpty("(not set)"))}");
                 sb.AppendLine($"  C# files: {FilesBelow(Path.GetDirectoryName(project)!, "*.cs").Count()}");
-                foreach (var package in Elements(xml, "PackageReference"))
+                foreach (var package in DescendantsNamed(xml, "PackageReference"))
                 {
-                    var version = (string?)package.Attribute("Version") ?? Elements(package, "Version").FirstOrDefault()?.Value;
+                    var version = (string?)package.Attribute("Version") ?? DescendantsNamed(package, "Version").FirstOrDefault()?.Value;
                     sb.AppendLine($"  Package: {(string?)package.Attribute("Include")} {version}".TrimEnd());
                 }
-                foreach (var reference in Elements(xml, "ProjectReference"))
+                foreach (var reference in DescendantsNamed(xml, "ProjectReference"))
                     sb.AppendLine($"  Project reference: {(string?)reference.Attribute("Include")}");
             }
 
@@ -82,7 +82,7 @@ public class ProjectAnalyzer : IToolHandler
     }
 
     // Project files may or may not carry the MSBuild XML namespace, so elements match by local name.
-    private static IEnumerable<XElement> Elements(XContainer container, string name) =>
+    private static IEnumerable<XElement> DescendantsNamed(XContainer container, string name) =>
         container.Descendants().Where(e => e.Name.LocalName == name);
 
     private static IEnumerable<string> FilesBelow(string directory, string pattern) =>

@@ -69,22 +69,22 @@ public class DeleteLinesTool : IToolHandler
             else if (parameters.TryGetValue("start_line", out var startObj))
             {
                 // Input lines are 1-based, so start_line 1 becomes index 0.
-                var startLine = Convert.ToInt32(startObj) - 1; // 0-based
+                var startIndex = Convert.ToInt32(startObj) - 1;
                 // With no end_line only the single start line is removed.
-                var endLine = parameters.TryGetValue("end_line", out var endObj)
+                var endIndex = parameters.TryGetValue("end_line", out var endObj)
                     ? Convert.ToInt32(endObj) - 1
-                    : startLine;
+                    : startIndex;
 
                 // A range that starts past the end deletes nothing; otherwise out-of-range lines are
                 // clamped, e.g. start 8 and end 80 on a 10-line file removes lines 8 to 10.
-                if (startLine >= lines.Count)
-                    return Task.FromResult(new ToolResult { Success = true, Content = $"Deleted 0 line(s) from {path}: line {startLine + 1} is past the end ({lines.Count} lines)" });
-                startLine = Math.Clamp(startLine, 0, lines.Count - 1);
+                if (startIndex >= lines.Count)
+                    return Task.FromResult(new ToolResult { Success = true, Content = $"Deleted 0 line(s) from {path}: line {startIndex + 1} is past the end ({lines.Count} lines)" });
+                startIndex = Math.Clamp(startIndex, 0, lines.Count - 1);
                 // End is clamped to at least start, so a reversed range removes just the start
                 // line.
-                endLine = Math.Clamp(endLine, startLine, lines.Count - 1);
+                endIndex = Math.Clamp(endIndex, startIndex, lines.Count - 1);
 
-                lines.RemoveRange(startLine, endLine - startLine + 1);
+                lines.RemoveRange(startIndex, endIndex - startIndex + 1);
             }
             else
             {

@@ -49,7 +49,7 @@ public class GitCommitTool : IToolHandler
                     var paths = filesStr.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     // Each path is quoted on its own so a leading dash or quote cannot change the
                     // git command.
-                    var quotedPaths = string.Join(" ", Array.ConvertAll(paths, f => GitHelper.QuoteArgument(f.Trim())));
+                    var quotedPaths = string.Join(" ", Array.ConvertAll(paths, f => GitHelper.QuoteArgument(f)));
                     // The "--" marks everything after it as paths, never options.
                     addArgs = $"add -- {quotedPaths}";
                 }

@@ -32,7 +32,7 @@ public class GitDiffTool : IToolHandler
         try
         {
             // Built as a plain argument string because the helper takes one command line.
-            var argsBuilder = "diff";
+            var arguments = "diff";
 
             // Staged or unstaged
             var staged = false;
@@ -45,7 +45,7 @@ public class GitDiffTool : IToolHandler
             }
 
             if (staged)
-                argsBuilder += " --staged";
+                arguments += " --staged";
 
             // Optional file path
             if (parameters.TryGetValue("path", out var pathVal) &&
@@ -53,10 +53,10 @@ public class GitDiffTool : IToolHandler
             {
                 // The path is quoted and placed after "--" so it is read as a pathspec, not an
                 // option.
-                argsBuilder += $" -- {GitHelper.QuoteArgument(pathVal!.ToString()!)}";
+                arguments += $" -- {GitHelper.QuoteArgument(pathVal!.ToString()!)}";
             }
 
-            var (exitCode, output, error) = await GitHelper.RunGitAsync(argsBuilder, _workingDirectory, ct);
+            var (exitCode, output, error) = await GitHelper.RunGitAsync(arguments, _workingDirectory, ct);
 
             // A non-zero exit is treated as failure, and only stderr is reported.
             if (exitCode != 0)
