@@ -77,11 +77,10 @@ public class SQLiteVectorStore : IVectorStore
         if (_db is null)
             throw new InvalidOperationException("Call InitializeAsync first");
 
-        var dbInfo = new FileInfo(_dbPath);
         // Change detection compares each file against the database file's own write time, so a
         // file edited during a long indexing run can be older than the final database write and be
         // skipped next time.
-        var lastIndexTime = dbInfo.LastWriteTime;
+        var lastIndexTime = new FileInfo(_dbPath).LastWriteTime;
 
         var allFiles = DiscoverFiles(projectPath);
         // A file with no chunks yet counts as changed, so a fresh database indexes every file.
@@ -421,7 +420,7 @@ public class SQLiteVectorStore : IVectorStore
             {
                 // Matching on "/name/" only hits whole path segments, so a folder such as
                 // "objects" is kept.
-                if (relativePath.Contains($"/{dir}/") || relativePath.Contains($"/{dir}\\"))
+                if (relativePath.Contains($"/{dir}/"))
                 {
                     skip = true;
                     break;
@@ -475,17 +474,17 @@ public class SQLiteVectorStore : IVectorStore
     {
         // Split on class/method declarations
         var chunks = new List<CodeChunkInfo>();
-        var current = new System.Text.StringBuilder();
+        var current = new StringBuilder();
         var chunkStart = 0;
-        var braceTracker = new Regex(@"^\s*(public|private|protected|internal)\s+(static\s+|abstract\s+|sealed\s+|partial\s+)*(class|struct|record|interface|enum)\s+", RegexOptions.Compiled);
+        var typeDeclaration = new Regex(@"^\s*(public|private|protected|internal)\s+(static\s+|abstract\s+|sealed\s+|partial\s+)*(class|struct|record|interface|enum)\s+", RegexOptions.Compiled);
         // Any access-modified line ending in "(" or "{" counts, which includes properties and
         // fields with initializers.
-        var methodTracker = new Regex(@"^\s*(public|private|protected|internal)\s+(static\s+|virtual\s+|override\s+|abstract\s+|async\s+)*\S+.*[\(\{]", RegexOptions.Compiled);
+        var memberDeclaration = new Regex(@"^\s*(public|private|protected|internal)\s+(static\s+|virtual\s+|override\s+|abstract\s+|async\s+)*\S+.*[\(\{]", RegexOptions.Compiled);
 
         for (int i = 0; i < lines.Length; i++)
         {
             var trimmed = lines[i].TrimStart();
-            var isNewDeclaration = braceTracker.IsMatch(lines[i]) || methodTracker.IsMatch(lines[i])
+            var isNewDeclaration = typeDeclaration.IsMatch(lines[i]) || memberDeclaration.IsMatch(lines[i])
                 || trimmed.StartsWith("namespace ") || trimmed.StartsWith("#region ");
 
             // Start a new chunk at class/method/namespace/region boundaries if current chunk is big enough
@@ -533,7 +532,7 @@ public class SQLiteVectorStore : IVectorStore
     private static List<CodeChunkInfo> ChunkRazor(string content, string[] lines)
     {
         var chunks = new List<CodeChunkInfo>();
-        var current = new System.Text.StringBuilder();
+        var current = new StringBuilder();
         var chunkStart = 0;
 
         for (int i = 0; i < lines.Length; i++)

@@ -139,13 +139,13 @@ public static partial class LlmStandIn
         }
         else
         {
-            var seen = lines.Select(l => CallLine().Match(l)).Where(m => m.Success && IsJsonObject(m.Groups[2].Value))
+            var callLines = lines.Select(l => CallLine().Match(l)).Where(m => m.Success && IsJsonObject(m.Groups[2].Value))
                 .Select(m => (Name: m.Groups[1].Value, Arguments: m.Groups[2].Value)).ToList();
-            calls = [.. seen.Where(c => tools.Contains(c.Name)).Select(c => new Call(idPrefix + NewId(), c.Name, c.Arguments))];
+            calls = [.. callLines.Where(c => tools.Contains(c.Name)).Select(c => new Call(idPrefix + NewId(), c.Name, c.Arguments))];
             // The planner asks without tools; its prompt carries an "OBJECTIVE: ..." line.
             var objective = lines.FirstOrDefault(l => l.StartsWith("OBJECTIVE:", StringComparison.OrdinalIgnoreCase));
             text = calls.Count > 0 ? ""
-                : tools.Count == 0 && seen.Count > 0 ? string.Join("\n", seen.Select((c, i) => $"{i + 1}. call {c.Name} {c.Arguments}"))
+                : tools.Count == 0 && callLines.Count > 0 ? string.Join("\n", callLines.Select((c, i) => $"{i + 1}. call {c.Name} {c.Arguments}"))
                 : tools.Count == 0 && objective is not null ? $"1. {objective["OBJECTIVE:".Length..].Trim()}"
                 : lines.LastOrDefault() ?? "(no user message)";
         }
